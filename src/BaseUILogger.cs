@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
+using WebAppTester;
+
+namespace WebAppTester.UI
+{
+    public record struct LogMessage(string Text, LogLevel Level, DateTime Date);
+
+    /// <summary>
+    /// Collects log messages and progress, then passes them to the UI in batches so frequent calls
+    /// do not flood the dispatcher.
+    /// </summary>
+    public abstract class BaseUIRetainLogger : IProgressLogger
+    {
+        double _progressCurrent;
+        double _progressTotal;
+        string _progressMessage;
+        List<LogMessage> _messages;
+        DispatcherTimer _poolTimer;
+        DateTime _lastUpdate;
+        bool _isDirty;
+        bool _isActive;
+
+        /// <summary>
+        /// Seconds between timer checks for pending changes.
+        /// </summary>
+        protected double POOL_TIME = 0.5;
+
+        /// <summary>
+        /// Minimum seconds between two immediate pushes when retain is set.
+        /// </summary>
+        protected double UPDATE_TIME = 0.1;
+
+        public BaseUIRetainLogger()
+        {
+            _isActive = true;
+            _messages = new List<LogMessage>();
+            _poolTimer = new DispatcherTimer();
+            _poolTimer.Interval = TimeSpan.FromSeconds(POOL_TIME);
+            _poolTimer.Tick += OnPool;
+            _poolTimer.Start();
+        }
+
+        void OnPool(object sender, EventArgs e)
+        {
+            if (_isDirty)
+                Update();
+        }
+
+        /// <summary>
+        /// Takes a snapshot and clears the buffer before handing off, so messages logged during the
+        /// UI call go into the next batch.
+        /// </summary>
+        protected void Update()
+        {
+            var curMessages = _messages.ToArray();
+            var curentMessage = _progressMessage;
+            var current = _progressCurrent;
+            var total = _progressTotal;
+            var now = DateTime.Now;
+            _messages.Clear();
+            _lastUpdate = now;
+            _isDirty = false;
+            // The timer stops until TryUpdate marks pending work again.
+            _poolTimer.IsEnabled = false;
+            Utils.InvokeUI(() =>
+            {
+                if (curMessages.Length != 0)
+                    UpdateMessages(curMessages);
+
+                UpdateProgress(current, total, curentMessage);
+            });
+        }
+
+        protected abstract void UpdateMessages(IList<LogMessage> messages);
+
+        protected abstract void UpdateProgress(double current, double total, string message);
+
+        public virtual void BeginTask(string? message = null)
+        {
+            // A task starts with current 1 and total 0.
+            LogProgress(1.0, 0, null, retain: false);
+            if (message != null)
+                LogMessage(message, retain: false);
+        }
+
+        public virtual void EndTask()
+        {
+            LogProgress(0, 0, null, retain: false);
+            LogMessage("Done", retain: false);
+        }
+
+        public virtual void LogMessage(string text, LogLevel level = LogLevel.Information, bool retain = false)
+        {
+            // Blank or whitespace text is dropped.
+            if (string.IsNullOrWhiteSpace(text))
+                return;
+
+            // While inactive, messages are dropped, not buffered.
+            if (!IsActive)
+                return;
+
+            _messages.Add(new LogMessage(text, level, DateTime.Now));
+            if (retain)
+                TryUpdate();
+            else
+                Update();
+        }
+
+        public virtual void LogProgress(double current, double total, string? message = null, bool retain = false)
+        {
+            if (!IsActive)
+                return;
+
+            _progressTotal = total;
+            _progressCurrent = current;
+            _progressMessage = message;
+            if (retain)
+                TryUpdate();
+            else
+                Update();
+        }
+
+        /// <summary>
+        /// Pushes at once if more than UPDATE_TIME has passed since the last push; otherwise marks
+        /// dirty and lets the timer flush it.
+        /// </summary>
+        protected void TryUpdate()
+        {
+            var now = DateTime.Now;
+            var spam = (now - _lastUpdate).TotalSeconds;
+
+            if (spam > UPDATE_TIME)
+                Update();
+            else
+            {
+                _isDirty = true;
+                _poolTimer.IsEnabled = true;
+            }
+        }
+
+        public bool IsActive
+        {
+            get => _isActive;
+            set
+            {
+                if (_isActive == value)
+                    return;
+
+                _isActive = value;
+                // Deactivating also stops the timer, so pending dirty changes stay unsent until
+                // reactivated.
+                _poolTimer.IsEnabled = value;
+            }
+        }
+    }
+}
