@@ -9,10 +9,11 @@ namespace WebAppTester.UI
     public class BrowserEditorPanel : BaseTemplateEditor<TestBrowser>
     {
         /// <summary>
-        /// templateSelected is used here only to decide whether the template list is visible.
+        /// templateSelected gets the chosen template and decides whether the template list is
+        /// visible.
         /// </summary>
         public BrowserEditorPanel(TestBrowser value, Action<TestBrowser>? templateSelected = null)
-            : base(null)
+            : base(templateSelected)
         {
             Title = "Browser";
 

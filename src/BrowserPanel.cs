@@ -110,5 +110,5 @@ public class BrowserPanel : BasePanel, IWebViewContainer, ITestUserCatalog
             Panel.Children.Add(webView);
     }
 
-    public Panel? Panel { get; set; }
+    public System.Windows.Controls.Panel? Panel { get; set; }
 }

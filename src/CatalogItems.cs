@@ -21,6 +21,14 @@ namespace WebAppTester.UI
 
         readonly IList<ITestAction> _globalActions;
 
+        public ProjectItemView(ProjectManager projectManager)
+        {
+            _projectManager = projectManager;
+            _projectManager.ProjectChanged += OnProjectChanged;
+            Value = _projectManager.Project;
+            UpdateItem();
+        }
+
         /// <summary>
         /// Replaces the shown value with the manager's current project, which may be null, then
         /// refreshes the label.

@@ -8,6 +8,17 @@ namespace WebAppTester.UI;
 
 public class GeneralWebTestEditorPanel : BasePanel
 {
+    public GeneralWebTestEditorPanel(WebTest value)
+    {
+        Title = "General";
+        Value = value;
+        Metrics = new MultiItemSelector<string>(Services.GetService<IComponentCatalog>().GetComponents(typeof(BaseMetricFeature)).Select(a => a.Name));
+        Metrics.Value = value.Options.Metrics;
+        Metrics.PropertyChanged += OnPropertyChanged;
+        LabelGroups = new ObservableCollection<MetricLabelGroup>(value.Options.LabelGroups ?? Array.Empty<MetricLabelGroup>());
+        LabelGroups.CollectionChanged += OnLabelGroupChanged;
+    }
+
     public MultiItemSelector<string> Metrics { get; }
 
     /// <summary>

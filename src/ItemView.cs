@@ -1,6 +1,5 @@
 using FontAwesome5;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.DevToolsProtocolExtension;
 using Microsoft.Web.WebView2.Wpf;
 using System;
 using System.Collections.Generic;

@@ -142,7 +142,7 @@ internal class LocalTestUser : ITestUser, ITestUserControl, IChildNodes, IWebVie
             }
         }
 
-        _progressLogger.LogMessage($"{Name} - Metric {metric.Name.ToUpper()} '{metric.Label}': {metric.Value}", LogLevel.Info, true);
+        _progressLogger.LogMessage($"{Name} - Metric {metric.Name.ToUpper()} '{metric.Label}': {metric.Value}", LogLevel.Information, true);
 
         _metrics.Add(metric);
         NewMetric?.Invoke(this, new NewMetricEventArgs(metric));

@@ -59,10 +59,9 @@ public class MainView : BasePanel, IDocumentManager
         {
             if (_activeContent == value) return;
 
-            // The outgoing content is activated again, the same call that is made on the incoming
-            // panel.
+            // The outgoing content is deactivated, as PanelContainer does when it switches.
             if (_activeContent is IPanel activePanel)
-                activePanel.Activate();
+                activePanel.Deactivate();
 
             _activeContent = value;
 
