@@ -166,21 +166,3 @@ internal class RecordingHandler : IAgentMessageHandler
         return Task.FromResult(Answer(request));
     }
 }
-
-internal class InlineUIThread : IUIThread
-{
-    public Task<T> ExecuteAsync<T>(Func<Task<T>> action) => action();
-
-    public Task ExecuteAsync(Action action)
-    {
-        action();
-        return Task.CompletedTask;
-    }
-}
-
-internal class ListLogger : IProgressLogger
-{
-    public ConcurrentQueue<string> Messages { get; } = new();
-
-    public void LogMessage(string text, LogLevel level = LogLevel.Information, bool retain = false) => Messages.Enqueue(text);
-}

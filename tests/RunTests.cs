@@ -127,28 +127,15 @@ public class RunnerTests
 
 public class LocalTestUserTests
 {
-    private readonly ListLogger _logger = new();
-
     /// <summary>
     /// A local user whose run has begun under a controller; the browser session itself needs WPF,
     /// so the controller is given the way OpenSessionAsync would give it.
     /// </summary>
     private LocalTestUser User(params MetricLabelGroup[] groups)
     {
-        var services = new ServiceCollection()
-            .AddSingleton<IUIThread, InlineUIThread>()
-            .AddSingleton<IProgressLogger>(_logger)
-            .AddSingleton<WebViewHost>()
-            .AddSingleton<WebViewPool>()
-            .AddSingleton(Microsoft.Extensions.Options.Options.Create(new WebViewOptions()))
-            .AddSingleton(Microsoft.Extensions.Options.Options.Create(new AgentBrokerOptions()))
-            .AddSingleton<ITestRunner>(sp => new TestRunner(sp, sp.GetRequiredService<ITestAgentCatalog>()))
-            .AddSingleton<ITestAgentCatalog>(sp => new TestAgentCatalog(new AgentMessageManager(), _logger))
-            .AddSingleton<AgentMessageManager>()
-            .AddSingleton<LocalTestAgent>()
-            .BuildServiceProvider();
+        var services = AgentTesting.BuildServices(new AgentBrokerOptions());
         Services.ServiceProvider = services;
-        var user = (LocalTestUser)services.GetRequiredService<LocalTestAgent>().CreateUserAsync(Guid.NewGuid(), "User 1").Result;
+        var user = (LocalTestUser)services.GetRequiredService<ITestAgent>().CreateUserAsync(Guid.NewGuid(), "User 1").Result;
         var controller = new TestController(services, new WebTest { Options = { LabelGroups = groups } }, Guid.NewGuid(), Array.Empty<ITestAgent>());
         typeof(LocalTestUser).GetField("_controller", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(user, controller);
         return user;

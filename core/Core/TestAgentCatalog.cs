@@ -42,7 +42,8 @@ public class TestAgentCatalog : ITestAgentCatalog
         {
             if (_agents.Any(a => a.Info?.Id == agentInfo.Id))
                 return;
+            _agents.Add(new RemoteTestAgent(agentInfo, _messageManager, _progressLogger));
         }
-        Register(new RemoteTestAgent(agentInfo, _messageManager, _progressLogger));
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 }
