@@ -84,7 +84,8 @@ namespace WebAppTester.UI
 
         void OnChanged(object sender, System.EventArgs e)
         {
-            UpdateChildrenAsync(false);
+            // Agents reported through the broker arrive off the UI thread.
+            Utils.InvokeUI(async () => await UpdateChildrenAsync(false));
         }
 
         protected override IEnumerable<ItemView> GetChildren()
