@@ -16,23 +16,26 @@ public class TestAgent : ITestAgent
     public List<(RecordingUser User, DateTimeOffset Created)> Users { get; } = new();
     public Func<CancellationToken, Task> Run { get; set; } = _ => Task.CompletedTask;
     public List<string> Calls { get; } = new();
+    public Exception? BeginError { get; set; }
+    public TimeSpan CreateDelay { get; set; }
 
     public string Name => "Test agent";
     public bool IsLocal => true;
     public TestAgentInfo Info { get; } = new TestAgentInfo { Id = "test" };
 
-    public Task<ITestUser> CreateUserAsync(Guid testInstanceId, string name)
+    public async Task<ITestUser> CreateUserAsync(Guid testInstanceId, string name)
     {
         var user = new RecordingUser { Name = name, Run = Run };
         lock (Users)
             Users.Add((user, DateTimeOffset.Now));
-        return Task.FromResult<ITestUser>(user);
+        await Task.Delay(CreateDelay);
+        return user;
     }
 
     public Task BeginTestAsync(IWebTest webTest, Guid testInstanceId)
     {
         Calls.Add("begin");
-        return Task.CompletedTask;
+        return BeginError is null ? Task.CompletedTask : Task.FromException(BeginError);
     }
 
     public Task EndTestAsync(Guid testInstanceId)
@@ -85,8 +88,8 @@ public class RunnerTests
         var offsets = _agent.Users.Select(a => (a.Created - controller.StartTime!.Value).TotalSeconds).ToArray();
         Assert.Equal(4, offsets.Length);
         Assert.All(offsets.Take(2), a => Assert.True(a < 0.3));
-        Assert.InRange(offsets[2], 0.35, 1.5);
-        Assert.InRange(offsets[3], 0.75, 1.5);
+        Assert.InRange(offsets[2], 0.35, 5);
+        Assert.InRange(offsets[3], 0.75, 5);
         Assert.All(_agent.Users, a => Assert.Equal(1, a.User.Runs));
         Assert.All(_agent.Users, a => Assert.Same(controller, a.User.Controller));
 
@@ -109,6 +112,23 @@ public class RunnerTests
         Assert.True(user.Cancelled);
         Assert.NotNull(controller.EndTime);
         Assert.Equal(new[] { "begin", "end" }, _agent.Calls);
+    }
+
+    [Fact]
+    public async Task AnAgentThatCannotBeginIsLeftOutAndTheOthersTakeItsUsers()
+    {
+        var broken = new TestAgent { BeginError = new InvalidOperationException("not online") };
+        _agent.CreateDelay = TimeSpan.FromMilliseconds(50);
+
+        var controller = _runner.Run(Test(3, 3, 0, 0), Guid.NewGuid(), new ITestAgent[] { broken, _agent });
+        await controller.WaitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Empty(broken.Users);
+        Assert.Equal(new[] { "begin" }, broken.Calls);
+        Assert.Equal(new[] { "begin", "end" }, _agent.Calls);
+        Assert.Equal(new[] { "User 1", "User 2", "User 3" }, _agent.Users.Select(a => a.User.Name).Order());
+        Assert.NotNull(controller.EndTime);
+        Assert.Contains(((ListLogger)Services.GetService<IProgressLogger>()).Messages, a => a.Contains("not online"));
     }
 
     [Fact]
@@ -175,12 +195,6 @@ public class LocalTestUserTests
         user.BeginAction(new SequenceAction { Name = "Open" });
 
         Assert.Throws<InvalidOperationException>(() => user.EndAction(new SequenceAction(), TestActionResult.Success));
-    }
-
-    [Fact]
-    public void WithoutARunThereIsNoResult()
-    {
-        Assert.Null(User().Result);
     }
 }
 

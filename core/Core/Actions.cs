@@ -112,7 +112,8 @@ public class NavigateAction : BaseTestAction
     protected override async Task<TestActionResult> ExecuteWorkAsync(WebTestContext context)
     {
         var url = context.Options.Resolve(Url);
-        if (!Uri.IsWellFormedUriString(url, UriKind.Absolute))
+        // Only an http(s) address is absolute: on Linux "/cart" parses as a file URI.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
             url = context.Options.Resolve(context.Options.WebRoot).TrimEnd('/') + "/" + url.TrimStart('/');
 
         var completed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

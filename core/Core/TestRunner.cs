@@ -51,9 +51,11 @@ public class TestRunner : ITestRunner
         var controller = new TestController(_services, test, testInstanceId, agents ?? _agentCatalog.GetAgents().ToArray());
         lock (_activeTests)
             _activeTests.Add(controller);
+        // Started first, so the listeners see the run with its start time.
+        var run = controller.Start();
         RunStateChanged?.Invoke(this, EventArgs.Empty);
 
-        controller.Start().ContinueWith(_ =>
+        run.ContinueWith(_ =>
         {
             lock (_activeTests)
                 _activeTests.Remove(controller);
@@ -75,7 +77,9 @@ public class TestController : ITestController
     private readonly List<ITestUser> _users = new();
     private readonly List<Task> _userTasks = new();
     private readonly HashSet<ITestUser> _remoteUsers = new();
+    private readonly HashSet<ITestAgent> _failedAgents = new();
     private int _nextAgent;
+    private int _userCount;
     private Task? _run;
 
     public TestController(IServiceProvider services, WebTest test, Guid id, IReadOnlyList<ITestAgent> agents)
@@ -108,30 +112,47 @@ public class TestController : ITestController
         StartTime = DateTimeOffset.Now;
         var token = _cancellation.Token;
         var users = Options.Users;
+        // An agent that cannot begin is left out of the run; its users go to the others.
+        foreach (var agent in Agents)
+        {
+            try
+            {
+                await agent.BeginTestAsync(_test, Id);
+            }
+            catch (Exception ex)
+            {
+                Log($"Agent {agent.Name} could not begin the test: {ex.Message}");
+                lock (_users)
+                    _failedAgents.Add(agent);
+            }
+        }
+        var agents = Agents.Except(_failedAgents).ToArray();
+
         try
         {
-            foreach (var agent in Agents)
-                await agent.BeginTestAsync(_test, Id);
-
             // Local users take their browsers from the pool, so the pool is filled up front.
             var resources = _services.GetService<ITestUserResources>();
-            if (resources is not null && Agents.Any(a => a.IsLocal) && users.End > 0)
-                await resources.PreloadAsync((int)Math.Ceiling((double)users.End / Agents.Count), Options.ClearCache);
+            if (resources is not null && agents.Any(a => a.IsLocal) && users.End > 0)
+                await resources.PreloadAsync((int)Math.Ceiling((double)users.End / agents.Length), Options.ClearCache);
 
-            for (var i = 0; i < users.Start; i++)
+            // The ramp and the run time count from here, not from the preload.
+            var rampStart = DateTimeOffset.Now;
+            // With no agent begun, no user starts.
+            var (start, end) = agents.Length == 0 ? (0, 0) : (users.Start, users.End);
+            for (var i = 0; i < start; i++)
                 StartUser();
 
-            var growing = users.End - users.Start;
+            var growing = end - start;
             for (var i = 1; i <= growing; i++)
             {
-                var due = StartTime.Value + users.GrowTime * i / growing;
+                var due = rampStart + users.GrowTime * i / growing;
                 var wait = due - DateTimeOffset.Now;
                 if (wait > TimeSpan.Zero)
                     await Task.Delay(wait, token);
                 StartUser();
             }
 
-            var runEnd = StartTime.Value + users.RunTime - DateTimeOffset.Now;
+            var runEnd = rampStart + users.RunTime - DateTimeOffset.Now;
             if (runEnd > TimeSpan.Zero)
                 await Task.Delay(runEnd, token);
         }
@@ -144,10 +165,21 @@ public class TestController : ITestController
             userTasks = _userTasks.ToArray();
         await Task.WhenAll(userTasks);
 
-        foreach (var agent in Agents)
-            await agent.EndTestAsync(Id);
+        foreach (var agent in agents)
+        {
+            try
+            {
+                await agent.EndTestAsync(Id);
+            }
+            catch (Exception ex)
+            {
+                Log($"Agent {agent.Name} could not end the test: {ex.Message}");
+            }
+        }
         EndTime = DateTimeOffset.Now;
     }
+
+    private void Log(string message) => _services.GetService<IProgressLogger>()?.LogMessage(message, LogLevel.Error);
 
     private void StartUser()
     {
@@ -164,7 +196,7 @@ public class TestController : ITestController
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _services.GetService<IProgressLogger>()?.LogMessage($"User failed: {ex.Message}", LogLevel.Error);
+            Log($"User failed: {ex.Message}");
         }
         catch (OperationCanceledException)
         {
@@ -177,8 +209,9 @@ public class TestController : ITestController
         int number;
         lock (_users)
         {
-            agent = Agents[_nextAgent++ % Agents.Count];
-            number = _users.Count + 1;
+            var agents = Agents.Except(_failedAgents).ToArray();
+            agent = agents[_nextAgent++ % agents.Length];
+            number = ++_userCount;
         }
         var user = await agent.CreateUserAsync(Id, $"User {number}");
         lock (_users)
