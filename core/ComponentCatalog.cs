@@ -52,7 +52,15 @@ public class ActionDescriptor
     public ComponentDescriptor Component { get; }
     public string Name => Component.Name;
 
-    public ITestAction Create() => (ITestAction)_catalog.GetOrCreateInstance(Component);
+    /// <summary>
+    /// The new action is named after its entry, so the trees show it by that name.
+    /// </summary>
+    public ITestAction Create()
+    {
+        var action = (ITestAction)_catalog.GetOrCreateInstance(Component);
+        action.Name = Name;
+        return action;
+    }
 }
 
 public interface IComponentCatalog

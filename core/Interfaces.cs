@@ -143,10 +143,8 @@ public interface IDialogs
     Task<T?> ShowListDialog<T>(string title, IEnumerable<T> items, Func<T, string> name);
 }
 
-public interface ITestAgent
+public interface ITestAgent : IReadOnlyName
 {
-    string Name { get; }
-
     bool IsLocal { get; }
 
     TestAgentInfo Info { get; }

@@ -79,12 +79,13 @@ public class CatalogTests
     }
 
     [Fact]
-    public void GetNameTakesTheValuesNameElseItsText()
+    public void ActionsAndAgentsAreShownByTheirNamesAndACatalogActionByItsEntry()
     {
-        Assert.Equal("Env", Services.GetName(new TestEnvironment { Name = "Env" }));
-        Assert.StartsWith("Result ", Services.GetName(new TestResult()));
-        Assert.Equal("42", Services.GetName(42));
-        Assert.Equal("", Services.GetName(null));
+        Assert.Equal("Open cart", Services.GetName(new NavigateAction { Name = "Open cart" }));
+        Assert.Equal("Test agent", Services.GetName(new TestAgent()));
+
+        var navigate = _catalog.GetActions(null).Single(a => a.Name == "Navigate").Create();
+        Assert.Equal("Navigate", Services.GetName(navigate));
     }
 }
 

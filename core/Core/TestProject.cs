@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using WebAppTester.Entities;
 
@@ -22,9 +23,9 @@ public class TestProject : IName
 
     public IList<WebTest> Tests { get; } = new List<WebTest>();
     public IList<ITestAction> Actions { get; } = new List<ITestAction>();
-    public IList<TestBrowser> Browsers { get; } = new List<TestBrowser>();
-    public IList<TestUsers> Users { get; } = new List<TestUsers>();
-    public IList<TestEnvironment> Environments { get; } = new List<TestEnvironment>();
+    public ObservableCollection<TestBrowser> Browsers { get; } = new();
+    public ObservableCollection<TestUsers> Users { get; } = new();
+    public ObservableCollection<TestEnvironment> Environments { get; } = new();
     public IList<TestResult>? Results { get; set; } = new List<TestResult>();
     public ProjectState State { get; set; } = new ProjectState();
 

@@ -3,9 +3,8 @@ using WebAppTester.Entities;
 
 namespace WebAppTester.Core;
 
-public interface ITestAction
+public interface ITestAction : IName
 {
-    string Name { get; set; }
     bool IsActive { get; set; }
 
     Task ExecuteAsync(WebTestContext context);
