@@ -49,8 +49,9 @@ public partial class App : Application
 
         var mainView = Services.GetService<MainView>();
         MainWindow = new MainWindow { DataContext = mainView };
+        // Activated once the window has rendered, when every control, the log's among them, has loaded.
+        MainWindow.ContentRendered += (s, e) => mainView.Activate();
         MainWindow.Show();
-        mainView.Activate();
 
         await Services.GetService<LocalTestAgent>().StartAsync();
     }

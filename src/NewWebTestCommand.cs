@@ -34,6 +34,9 @@ namespace WebAppTester.UI
             var explorer = Services.GetService<PanelManager>().Panel<ExplorerPanel>();
             var projItem = explorer.Root[0].FindItemByValue(Target);
 
+            // An unexpanded project holds only its placeholder, so it is expanded first.
+            await projItem.EnsureExpandedAsync();
+
             var groupItem = projItem.FindItemByName("Tests");
 
             // Children are refreshed only when expanding reports true, so the new test's node

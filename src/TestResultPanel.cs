@@ -27,10 +27,16 @@ public class TestResultPanel : BaseDocumentView<TestResult>
             element.Color = _palette[names.IndexOf(element.Metric.Name) % _palette.Length];
 
         ServerLog = new ServerLogPanel(value);
+        Length = Rows.SelectMany(a => a.Elements).Select(a => a.End).DefaultIfEmpty().Max();
     }
 
     public IList<FlowRow> Rows { get; }
     public ServerLogPanel ServerLog { get; }
+
+    /// <summary>
+    /// Seconds from the result's start to its latest element's end.
+    /// </summary>
+    public double Length { get; }
 
     /// <summary>
     /// Pixels per second of the time line.
