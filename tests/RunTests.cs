@@ -75,13 +75,18 @@ public class RunnerTests
     public async Task StartUsersBeginAtOnceAndTheRestJoinOverTheGrowTime()
     {
         var states = new List<int>();
-        _runner.RunStateChanged += (s, e) => states.Add(_runner.ActiveTests.Count);
+        var ended = new TaskCompletionSource();
+        _runner.RunStateChanged += (s, e) =>
+        {
+            states.Add(_runner.ActiveTests.Count);
+            if (_runner.ActiveTests.Count == 0)
+                ended.TrySetResult();
+        };
         var test = Test(2, 4, 0.8, 0);
 
         var controller = _runner.Run(test, Guid.NewGuid(), null);
         Assert.Same(controller, Assert.Single(_runner.ActiveTests));
-        await controller.WaitAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        await Task.Delay(100);
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(new[] { 1, 0 }, states);
         Assert.Equal(new[] { "begin", "end" }, _agent.Calls);
