@@ -132,6 +132,7 @@ public class RunnerTests
         Assert.Equal(new[] { "begin" }, broken.Calls);
         Assert.Equal(new[] { "begin", "end" }, _agent.Calls);
         Assert.Equal(new[] { "User 1", "User 2", "User 3" }, _agent.Users.Select(a => a.User.Name).Order());
+        Assert.All(_agent.Users, a => Assert.Equal(1, a.User.Runs));
         Assert.NotNull(controller.EndTime);
         Assert.Contains(((ListLogger)Services.GetService<IProgressLogger>()).Messages, a => a.Contains("not online"));
     }
