@@ -5,12 +5,13 @@ namespace WebAppTester.UI
 {
     /// <summary>
     /// Checkable filter node; checking a node checks its whole subtree and keeps its ancestors in
-    /// step.
+    /// step, leaving their other children as they are.
     /// </summary>
     public class FilterItemView<TValue> : BaseView, ISelectableItem, IValue, IValue<TValue>
     {
         private bool _isSelected;
         private FilterItemView<TValue> _parent;
+        private bool _isFromChild;
 
         public FilterItemView(TValue value, string name = null, FilterItemView<TValue> parent = null)
         {
@@ -29,8 +30,9 @@ namespace WebAppTester.UI
 
                 _isSelected = value;
 
-                // The new state goes down to every child.
-                if (ChildItems != null)
+                // The new state goes down to every child, unless it came up from one, which would
+                // check its siblings too.
+                if (ChildItems != null && !_isFromChild)
                 {
                     foreach (var child in ChildItems)
                         child.IsSelected = _isSelected;
@@ -40,6 +42,7 @@ namespace WebAppTester.UI
                 {
                     // Checking a child checks the parent; the parent is unchecked only once all
                     // its children are.
+                    _parent._isFromChild = true;
                     if (_isSelected)
                         _parent.IsSelected = true;
                     else
@@ -47,6 +50,7 @@ namespace WebAppTester.UI
                         if (_parent.IsSelected && _parent.ChildItems.All(a => !a.IsSelected))
                             _parent.IsSelected = false;
                     }
+                    _parent._isFromChild = false;
                 }
 
                 OnPropertyChanged(nameof(IsSelected));

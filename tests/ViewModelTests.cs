@@ -43,8 +43,9 @@ public class ViewModelTests
         web.IsSelected = false;
         Assert.Empty(root.SelectedValues());
 
+        // Checking a leaf checks its ancestors, not their other children.
         users.IsSelected = true;
-        Assert.Subset(root.SelectedValues().ToHashSet(), new HashSet<string> { "App", "App.Api", "App.Api.Users" });
+        Assert.Equal(new[] { "App", "App.Api", "App.Api.Users" }, root.SelectedValues());
     }
 
     [Theory]
