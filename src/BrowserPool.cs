@@ -82,7 +82,8 @@ namespace WebAppTester.UI
 
         /// <summary>
         /// A null instance creates a new browser with its own profile. Otherwise the existing core
-        /// is reused. Owner is assigned only after initialization and any cache clearing.
+        /// is reused. A new instance takes its owner when it is listed, so no other user is handed
+        /// it while it initializes.
         /// </summary>
         protected async Task<WebViewInstance> CreateAndInitAsync(WebViewInstance? instance, IWebViewOwner? ownwer, bool clearCache)
         {
@@ -98,6 +99,7 @@ namespace WebAppTester.UI
                         CreationTime = DateTimeOffset.Now,
                         WebView = new WebView2(),
                         Index = _instances.Count,
+                        Owner = ownwer,
                     };
                     _instances.Add(instance);
                 }
@@ -115,8 +117,8 @@ namespace WebAppTester.UI
         }
 
         /// <summary>
-        /// Reuses the first free instance. When none is free, null is passed on, which creates a
-        /// new one.
+        /// Reuses the first free instance, taken under the lock so two users never share it. When
+        /// none is free, null is passed on, which creates a new one.
         /// </summary>
         public async Task<WebView2> GetAsync(IWebViewOwner ownwer, bool clearCache)
         {
@@ -125,6 +127,8 @@ namespace WebAppTester.UI
             lock (_instances)
             {
                 instance = _instances.FirstOrDefault(a => a.Owner == null);
+                if (instance != null)
+                    instance.Owner = ownwer;
             }
 #pragma warning disable CS8604 // Possible null reference argument.
             instance = await _uiThread.ExecuteAsync(() => CreateAndInitAsync(instance, ownwer, clearCache));
