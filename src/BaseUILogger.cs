@@ -53,16 +53,21 @@ namespace WebAppTester.UI
 
         /// <summary>
         /// Takes a snapshot and clears the buffer before handing off, so messages logged during the
-        /// UI call go into the next batch.
+        /// UI call go into the next batch. Workers log from their own threads, so the buffer is
+        /// locked.
         /// </summary>
         protected void Update()
         {
-            var curMessages = _messages.ToArray();
+            LogMessage[] curMessages;
+            lock (_messages)
+            {
+                curMessages = _messages.ToArray();
+                _messages.Clear();
+            }
             var curentMessage = _progressMessage;
             var current = _progressCurrent;
             var total = _progressTotal;
             var now = DateTime.Now;
-            _messages.Clear();
             _lastUpdate = now;
             _isDirty = false;
             // The timer stops until TryUpdate marks pending work again.
@@ -104,7 +109,8 @@ namespace WebAppTester.UI
             if (!IsActive)
                 return;
 
-            _messages.Add(new LogMessage(text, level, DateTime.Now));
+            lock (_messages)
+                _messages.Add(new LogMessage(text, level, DateTime.Now));
             if (retain)
                 TryUpdate();
             else
