@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using Newtonsoft.Json.Linq;
 using WebAppTester.Entities;
 
 namespace WebAppTester.UI
@@ -72,10 +73,13 @@ namespace WebAppTester.UI
 
             var template = Templates.FirstOrDefault(a => a.Name == newName);
 
-            // Only an unused name creates a template; an existing name changes nothing.
+            // Only an unused name creates a template; an existing name changes nothing. The template
+            // is a copy of the edited value with an Id of its own.
             if (template == null)
             {
-                template = new TValue();
+                var data = JObject.FromObject(Value);
+                data.Remove("Id");
+                template = data.ToObject<TValue>();
                 template.Name = newName;
                 Templates.Add(template);
                 SelectedTemplate = template;
@@ -87,6 +91,7 @@ namespace WebAppTester.UI
         {
             var template = _selectedTemplate;
             Templates.Remove(template);
+            SelectedTemplate = null;
             OnPropertyChanged(nameof(Templates));
 
             // Also removes the template's node from the explorer tree so the tree matches the
