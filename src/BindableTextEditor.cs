@@ -26,6 +26,9 @@ namespace WebAppTester.UI
 
         public BindableTextEditor()
         {
+            // Bound text has arrived by the time the editor loads; an empty one raises no change,
+            // so the user's first edit must not be taken for the initial load.
+            Loaded += (s, e) => _isInit = true;
         }
 
         public string BoundText
@@ -42,8 +45,8 @@ namespace WebAppTester.UI
 
         protected override void OnTextChanged(EventArgs e)
         {
-            // The first text change, from initial loading, is not written back, so the model is
-            // not overwritten at startup.
+            // The first text change before the editor loads, from initial loading, is not written
+            // back, so the model is not overwritten at startup.
             if (_isInit)
             {
                 // This is a change: Update model
