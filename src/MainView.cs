@@ -86,8 +86,10 @@ public class MainView : BasePanel, IDocumentManager
         Browser.Activate();
         Explorer.Activate();
 
-        // The project loads without being awaited, so init returns before the project is open.
-        CreateProjectAsync();
+        // The project loads without being awaited, so init returns before the project is open; a
+        // failure to load reaches the log.
+        CreateProjectAsync().ContinueWith(t => _progressLogger.LogMessage(t.Exception!.GetBaseException().Message, LogLevel.Error),
+            TaskContinuationOptions.OnlyOnFaulted);
 
         return true;
     }
