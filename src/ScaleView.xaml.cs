@@ -15,10 +15,11 @@ namespace WebAppTester.UI
             DependencyProperty.Register("Scale", typeof(double), typeof(ScaleView), new PropertyMetadata(1.0, OnScaleChanged));
 
         /// <summary>
-        /// Starts dirty so the first arrange builds the ticks; after that, only a Scale change
-        /// triggers a rebuild. A size change alone does not.
+        /// Starts dirty so the first arrange builds the ticks; after that, a Scale change or a new
+        /// size triggers a rebuild.
         /// </summary>
         private bool _isDirty = true;
+        private Size _builtSize;
 
         public ScaleView()
         {
@@ -42,7 +43,7 @@ namespace WebAppTester.UI
 
         protected override Size ArrangeOverride(Size arrangeBounds)
         {
-            if (_isDirty)
+            if (_isDirty || arrangeBounds != _builtSize)
                 Build(arrangeBounds);
 
             return base.ArrangeOverride(arrangeBounds);
@@ -130,6 +131,7 @@ namespace WebAppTester.UI
             }
 
             _isDirty = false;
+            _builtSize = size;
         }
 
         protected virtual void OnScaleChanged()
