@@ -25,9 +25,13 @@ namespace WebAppTester.UI
             _projectManager = Services.GetService<ProjectManager>();
 
             // Only unbound instances subscribe; Dispose unsubscribes under the matching !_isBound
-            // condition.
+            // condition. The base constructor's update came before _projectManager was set, so the
+            // project open now is taken here.
             if (target == null)
+            {
                 _projectManager.ProjectChanged += OnProjectChanged;
+                UpdateTarget();
+            }
 
             DisplayName = "Save";
             Icon = Utils.CreateIcon(EFontAwesomeIcon.Solid_Save, Utils.Color("#2196f3"));
