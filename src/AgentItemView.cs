@@ -7,7 +7,7 @@ namespace WebAppTester.UI
     /// <summary>
     /// Tree node for a test agent whose children show its running tests.
     /// </summary>
-    public class AgentItemView : TypedItemView<ITestAgent>
+    public class AgentItemView : TypedItemView<ITestAgent>, System.IDisposable
     {
         private readonly ITestRunner _runner;
 
@@ -17,6 +17,11 @@ namespace WebAppTester.UI
             Icon = Utils.CreateIcon(EFontAwesomeIcon.Regular_ChartBar, Utils.Color("#26a69a"));
             _runner = Services.GetService<ITestRunner>();
             _runner.RunStateChanged += OnRunStateChanged;
+        }
+
+        public void Dispose()
+        {
+            _runner.RunStateChanged -= OnRunStateChanged;
         }
 
         private void OnRunStateChanged(object sender, System.EventArgs e)

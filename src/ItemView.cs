@@ -271,6 +271,9 @@ namespace WebAppTester.UI
 
         protected void ResetChildren()
         {
+            // Discarded children let go of the events they follow.
+            foreach (var child in ChildItems.OfType<IDisposable>())
+                child.Dispose();
             ChildItems.Clear();
             ChildItems.Add(new ItemView("Loading...", true));
         }
