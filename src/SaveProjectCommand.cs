@@ -25,8 +25,8 @@ namespace WebAppTester.UI
             _projectManager = Services.GetService<ProjectManager>();
 
             // Only unbound instances subscribe; Dispose unsubscribes under the matching !_isBound
-            // condition. The base constructor's update came before _projectManager was set, so the
-            // project open now is taken here.
+            // condition. The base constructor's update ran before _projectManager was set, so a
+            // project that is already open is taken here.
             if (target == null)
             {
                 _projectManager.ProjectChanged += OnProjectChanged;
