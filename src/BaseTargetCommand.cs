@@ -21,7 +21,7 @@ namespace WebAppTester.UI
             // disposed.
             if (target == null)
             {
-                _selectionManager.SelecitonChanged += OnSelectionChanged;
+                _selectionManager.SelectionChanged += OnSelectionChanged;
                 UpdateTarget();
             }
             else
@@ -36,9 +36,9 @@ namespace WebAppTester.UI
 
         public override void Dispose()
         {
-            // Only unbound commands subscribed to SelecitonChanged, so only they unsubscribe.
+            // Only unbound commands subscribed to SelectionChanged, so only they unsubscribe.
             if (!_isBound)
-                _selectionManager.SelecitonChanged -= OnSelectionChanged;
+                _selectionManager.SelectionChanged -= OnSelectionChanged;
             base.Dispose();
         }
 

@@ -29,7 +29,7 @@ public class MainView : BasePanel, IDocumentManager
         _progressLogger = progressLogger;
         _selectionManager = selectionManager;
 
-        _selectionManager.SelecitonChanged += OnSelectionChanged;
+        _selectionManager.SelectionChanged += OnSelectionChanged;
     }
 
     private void OnSelectionChanged(object? sender, EventArgs e)

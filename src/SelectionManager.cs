@@ -20,11 +20,11 @@ namespace WebAppTester.UI
                 _selectedItem = value;
                 if (_selectedItem is not null)
                     _selectedItem.IsSelected = true;
-                SelecitonChanged?.Invoke(this, System.EventArgs.Empty);
+                SelectionChanged?.Invoke(this, System.EventArgs.Empty);
             }
         }
 
-        public event EventHandler? SelecitonChanged;
+        public event EventHandler? SelectionChanged;
 
     }
 }
