@@ -11,17 +11,17 @@ namespace WebAppTester.UI
     {
         private readonly TestActionItemView? _item;
 
-        public ActionEditorPanel(TestActionItemView item, object? cutomEditor = null)
-            : this(item.Value, cutomEditor)
+        public ActionEditorPanel(TestActionItemView item, object? customEditor = null)
+            : this(item.Value, customEditor)
         {
             _item = item;
         }
 
-        public ActionEditorPanel(ITestAction action, object? cutomEditor = null)
+        public ActionEditorPanel(ITestAction action, object? customEditor = null)
         {
             Value = action;
             // Without a given editor, the catalog supplies one for the action.
-            CustomEditor = cutomEditor ?? Services.GetService<IComponentCatalog>().GetEditotFor(action);
+            CustomEditor = customEditor ?? Services.GetService<IComponentCatalog>().GetEditorFor(action);
             if (CustomEditor is INotifyPropertyChanged notify)
                 notify.PropertyChanged += OnEditorPropertyChanged;
         }

@@ -41,7 +41,7 @@ namespace WebAppTester
         /// accepts the target's runtime type, or null when none matches. Catalog order decides
         /// ties.
         /// </summary>
-        public static IItemEditor? GetEditotFor<TItem>(this IComponentCatalog catalog, TItem target)
+        public static IItemEditor? GetEditorFor<TItem>(this IComponentCatalog catalog, TItem target)
         {
             var components = catalog.GetComponents(typeof(IItemEditor));
 
