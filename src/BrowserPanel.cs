@@ -16,14 +16,14 @@ public class BrowserPanel : BasePanel, IWebViewContainer, ITestUserCatalog
     private readonly WebViewPool _webViewPool;
     private WebViewUserView _selectedUser;
     private Guid? _lastControllerId;
-    private IUIThread _uIThread;
+    private IUIThread _uiThread;
 
     public BrowserPanel(WebViewHost webViewHost, WebViewPool webViewPool)
     {
         _webViewHost = webViewHost;
         _webViewPool = webViewPool;
         _webViewHost.Container = this;
-        _uIThread = Services.GetService<IUIThread>();
+        _uiThread = Services.GetService<IUIThread>();
 
         Users = new ObservableCollection<WebViewUserView>();
         ClearCommand = new Command(ClearAsync);
@@ -51,7 +51,7 @@ public class BrowserPanel : BasePanel, IWebViewContainer, ITestUserCatalog
 
     public async Task AddUserAsync(ITestUser user, WebView2? webView)
     {
-        await _uIThread.ExecuteAsync(() =>
+        await _uiThread.ExecuteAsync(() =>
         {
             // A user from a different controller means a new run has started, so the previous
             // run's entries are dropped before adding.
@@ -85,7 +85,7 @@ public class BrowserPanel : BasePanel, IWebViewContainer, ITestUserCatalog
     /// </summary>
     public async Task RemoveUserAsync(ITestUser user)
     {
-        await _uIThread.ExecuteAsync(() =>
+        await _uiThread.ExecuteAsync(() =>
         {
             var item = Users.FirstOrDefault(a => a.User == user);
             if (item is not null)

@@ -85,7 +85,7 @@ namespace WebAppTester.UI
         /// is reused. A new instance takes its owner when it is listed, so no other user is handed
         /// it while it initializes.
         /// </summary>
-        protected async Task<WebViewInstance> CreateAndInitAsync(WebViewInstance? instance, IWebViewOwner? ownwer, bool clearCache)
+        protected async Task<WebViewInstance> CreateAndInitAsync(WebViewInstance? instance, IWebViewOwner? owner, bool clearCache)
         {
             CoreWebView2 coreWebView;
             if (instance is null)
@@ -99,7 +99,7 @@ namespace WebAppTester.UI
                         CreationTime = DateTimeOffset.Now,
                         WebView = new WebView2(),
                         Index = _instances.Count,
-                        Owner = ownwer,
+                        Owner = owner,
                     };
                     _instances.Add(instance);
                 }
@@ -112,7 +112,7 @@ namespace WebAppTester.UI
                 _progressLogger.LogMessage("Clear cache for " + instance.Index);
                 await coreWebView.Profile.ClearBrowsingDataAsync();
             }
-            instance.Owner = ownwer;
+            instance.Owner = owner;
             return instance;
         }
 
@@ -120,7 +120,7 @@ namespace WebAppTester.UI
         /// Reuses the first free instance, taken under the lock so two users never share it. When
         /// none is free, null is passed on, which creates a new one.
         /// </summary>
-        public async Task<WebView2> GetAsync(IWebViewOwner ownwer, bool clearCache)
+        public async Task<WebView2> GetAsync(IWebViewOwner owner, bool clearCache)
         {
             WebViewInstance? instance;
 
@@ -128,10 +128,10 @@ namespace WebAppTester.UI
             {
                 instance = _instances.FirstOrDefault(a => a.Owner == null);
                 if (instance != null)
-                    instance.Owner = ownwer;
+                    instance.Owner = owner;
             }
 #pragma warning disable CS8604 // Possible null reference argument.
-            instance = await _uiThread.ExecuteAsync(() => CreateAndInitAsync(instance, ownwer, clearCache));
+            instance = await _uiThread.ExecuteAsync(() => CreateAndInitAsync(instance, owner, clearCache));
 #pragma warning restore CS8604 // Possible null reference argument.
             return instance.WebView;
         }
