@@ -155,7 +155,7 @@ public class LocalTestAgent : ITestAgent, IAgentMessageHandler
         return new ActivateUserResponse { Result = user.Result };
     }
 
-    protected async Task<CanceUserResponse> HandleRequest(CancelUserRequest request)
+    protected async Task<CancelUserResponse> HandleRequest(CancelUserRequest request)
     {
         var controller = FindController(request.TestInstanceId);
         if (controller == null)
@@ -163,7 +163,7 @@ public class LocalTestAgent : ITestAgent, IAgentMessageHandler
 
         var user = controller.Users.First(a => a.Id == request.UserId);
         await user.CancelAsync();
-        return new CanceUserResponse { Result = user.Result };
+        return new CancelUserResponse { Result = user.Result };
     }
 
     protected Task<BeginTestResponse> HandleRequest(BeginTestRequest request)

@@ -63,7 +63,7 @@ namespace WebAppTester.Broker
         public TestUserResult? Result { get; set; }
     }
 
-    public class CanceUserResponse : TestAgentResponse
+    public class CancelUserResponse : TestAgentResponse
     {
         public TestUserResult? Result { get; set; }
     }

@@ -89,7 +89,7 @@ public class RemoteTestUser : ITestUser
 
     public async Task CancelAsync()
     {
-        var response = await _agent.SendAsync<CanceUserResponse>(new CancelUserRequest { TestInstanceId = _testInstanceId, UserId = Id });
+        var response = await _agent.SendAsync<CancelUserResponse>(new CancelUserRequest { TestInstanceId = _testInstanceId, UserId = Id });
         Result = response?.Result ?? Result;
     }
 }
