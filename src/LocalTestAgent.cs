@@ -107,16 +107,16 @@ public class LocalTestAgent : ITestAgent, IAgentMessageHandler
     {
         switch (request)
         {
-            case CreateUserRequest req1:
-                return await HandleRequest(req1);
-            case BeginTestRequest req2:
-                return await HandleRequest(req2);
-            case EndTestRequest req3:
-                return await HandleRequest(req3);
-            case ActivateUserRequest req4:
-                return await HandleRequest(req4);
-            case CancelUserRequest req5:
-                return await HandleRequest(req5);
+            case CreateUserRequest createUser:
+                return await HandleRequest(createUser);
+            case BeginTestRequest beginTest:
+                return await HandleRequest(beginTest);
+            case EndTestRequest endTest:
+                return await HandleRequest(endTest);
+            case ActivateUserRequest activateUser:
+                return await HandleRequest(activateUser);
+            case CancelUserRequest cancelUser:
+                return await HandleRequest(cancelUser);
             default:
                 throw new NotSupportedException();
         }
