@@ -11,7 +11,7 @@ namespace WebAppTester.UI
     /// </summary>
     public class BasePanel : BaseView, IPanel, IStateManager<PanelState>
     {
-        private string _activePanel;
+        private string _title;
         protected PanelManager _panelManager;
         protected bool _isInit = false;
 
@@ -28,13 +28,13 @@ namespace WebAppTester.UI
 
         public string Title
         {
-            get => _activePanel;
+            get => _title;
             set
             {
-                if (_activePanel == value)
+                if (_title == value)
                     return;
 
-                _activePanel = value;
+                _title = value;
                 OnPropertyChanged(nameof(Title));
             }
         }
