@@ -34,10 +34,10 @@ namespace WebAppTester.UI
             // same test.
             var curTarget = Target;
 
-            var explorer = Services.GetService<MainView>();
+            var mainView = Services.GetService<MainView>();
             // Clearing the active content brings the browser view to the front while the test
             // runs.
-            explorer.ActiveContent = null;
+            mainView.ActiveContent = null;
 
             var agent = new RemoteTestAgent(Services.GetService<ITestAgent>().Info, Services.GetService<AgentMessageManager>(), _logger);
 

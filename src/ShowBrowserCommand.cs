@@ -13,8 +13,8 @@ namespace WebAppTester.UI
 
         protected override Task ExecuteWorkAsync()
         {
-            var explorer = Services.GetService<MainView>();
-            explorer.ActiveContent = null;
+            var mainView = Services.GetService<MainView>();
+            mainView.ActiveContent = null;
 
             return Task.CompletedTask;
         }
