@@ -99,13 +99,13 @@ namespace WebAppTester.UI
             // width.
             while (position < size.Width)
             {
-                var doubleLine = new Line();
-                doubleLine.X1 = position;
-                doubleLine.X2 = position;
-                doubleLine.Y1 = size.Height - 1;
-                doubleLine.Y2 = size.Height - TickHeight;
-                doubleLine.Stroke = TickBrush;
-                doubleLine.StrokeThickness = TickSize;
+                var tickLine = new Line();
+                tickLine.X1 = position;
+                tickLine.X2 = position;
+                tickLine.Y1 = size.Height - 1;
+                tickLine.Y2 = size.Height - TickHeight;
+                tickLine.Stroke = TickBrush;
+                tickLine.StrokeThickness = TickSize;
 
                 var label = new TextBlock();
                 label.Text = curLength.ToString("0.0");
@@ -123,7 +123,7 @@ namespace WebAppTester.UI
                 if (x + label.ActualWidth <= size.Width)
                 {
                     canvas.Children.Add(label);
-                    canvas.Children.Add(doubleLine);
+                    canvas.Children.Add(tickLine);
                 }
 
                 position += tick;
