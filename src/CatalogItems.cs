@@ -184,12 +184,12 @@ namespace WebAppTester.UI
         /// </summary>
         protected override IEnumerable<ItemView> GetChildren()
         {
-            var proj = Services.GetService<ProjectManager>();
+            var projectManager = Services.GetService<ProjectManager>();
 
-            if (proj.Project.Results == null)
+            if (projectManager.Project.Results == null)
                 return base.GetChildren();
 
-            return proj.Project.Results
+            return projectManager.Project.Results
                 .Where(a => a.WebTestId == Value.Id)
                 .OrderBy(a => a.StartTime)
                 .Select(a => new TestResultItemView(a));
