@@ -54,7 +54,7 @@ namespace WebAppTester.UI
         {
             // The cast throws if a restored state holds any other type; a null state skips the
             // restore.
-            if ((Dictionary<string, object>)state.State != null)
+            if (state.State != null)
                 SetStateWork(ctx, (Dictionary<string, object>)state.State);
         }
 
@@ -104,14 +104,12 @@ namespace WebAppTester.UI
             if (!_isInit)
                 return;
 
-            var panelManager = Services.GetService<PanelManager>();
-            panelManager.SaveState(this);
+            Services.GetService<PanelManager>().SaveState(this);
         }
 
         protected void LoadState()
         {
-            var panelManager = Services.GetService<PanelManager>();
-            panelManager.LoadState(this);
+            Services.GetService<PanelManager>().LoadState(this);
         }
 
         protected virtual void ActivateWork()
