@@ -46,8 +46,7 @@ namespace WebAppTester.UI
         {
             // Creates a new command of the same runtime type, so every subclass needs a public
             // constructor taking one target argument.
-            var res = (BaseTargetCommand<TTarget>)Activator.CreateInstance(GetType(), newTarget);
-            return res;
+            return (ITargetCommand)Activator.CreateInstance(GetType(), newTarget);
         }
 
         private void OnSelectionChanged(object sender, EventArgs e)
