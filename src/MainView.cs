@@ -34,7 +34,6 @@ public class MainView : BasePanel, IDocumentManager
 
     private void OnSelectionChanged(object? sender, EventArgs e)
     {
-        var selectedItem = _selectionManager.SelectedItem;
     }
 
     public LogPanel Log { get; }
@@ -104,8 +103,7 @@ public class MainView : BasePanel, IDocumentManager
             await project.LoadAsync(file);
         else
         {
-            WebTest webTest;
-            webTest = new WebTest
+            var webTest = new WebTest
             {
                 Id = Guid.Parse("eb2ba1f7-eb2f-4066-b0a0-9097b7b13a8c"),
                 Name = "Test 1",
