@@ -215,7 +215,7 @@ internal class LocalTestUser : ITestUser, ITestUserControl, IChildNodes, IWebVie
         if (startTime is null) 
             return null;
 
-        TestUserResult result = new()
+        return new TestUserResult
         {
             Id = Id,
             Name = Name!,
@@ -223,7 +223,6 @@ internal class LocalTestUser : ITestUser, ITestUserControl, IChildNodes, IWebVie
             EndTime = rootAction!.EndTime,
             Metrics = Metrics.ToArray(),
         };
-        return result;
     }
 
     public async Task CancelAsync()
