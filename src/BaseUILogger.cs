@@ -20,7 +20,7 @@ namespace WebAppTester.UI
         double _progressTotal;
         string _progressMessage;
         List<LogMessage> _messages;
-        DispatcherTimer _poolTimer;
+        DispatcherTimer _pollTimer;
         DateTime _lastUpdate;
         bool _isDirty;
         bool _isActive;
@@ -28,7 +28,7 @@ namespace WebAppTester.UI
         /// <summary>
         /// Seconds between timer checks for pending changes.
         /// </summary>
-        protected double POOL_TIME = 0.5;
+        protected double POLL_TIME = 0.5;
 
         /// <summary>
         /// Minimum seconds between two immediate pushes when retain is set.
@@ -39,13 +39,13 @@ namespace WebAppTester.UI
         {
             _isActive = true;
             _messages = new List<LogMessage>();
-            _poolTimer = new DispatcherTimer();
-            _poolTimer.Interval = TimeSpan.FromSeconds(POOL_TIME);
-            _poolTimer.Tick += OnPool;
-            _poolTimer.Start();
+            _pollTimer = new DispatcherTimer();
+            _pollTimer.Interval = TimeSpan.FromSeconds(POLL_TIME);
+            _pollTimer.Tick += OnPoll;
+            _pollTimer.Start();
         }
 
-        void OnPool(object sender, EventArgs e)
+        void OnPoll(object sender, EventArgs e)
         {
             if (_isDirty)
                 Update();
@@ -64,20 +64,20 @@ namespace WebAppTester.UI
                 curMessages = _messages.ToArray();
                 _messages.Clear();
             }
-            var curentMessage = _progressMessage;
+            var currentMessage = _progressMessage;
             var current = _progressCurrent;
             var total = _progressTotal;
             var now = DateTime.Now;
             _lastUpdate = now;
             _isDirty = false;
             // The timer stops until TryUpdate marks pending work again.
-            _poolTimer.IsEnabled = false;
+            _pollTimer.IsEnabled = false;
             Utils.InvokeUI(() =>
             {
                 if (curMessages.Length != 0)
                     UpdateMessages(curMessages);
 
-                UpdateProgress(current, total, curentMessage);
+                UpdateProgress(current, total, currentMessage);
             });
         }
 
@@ -138,14 +138,14 @@ namespace WebAppTester.UI
         protected void TryUpdate()
         {
             var now = DateTime.Now;
-            var spam = (now - _lastUpdate).TotalSeconds;
+            var elapsed = (now - _lastUpdate).TotalSeconds;
 
-            if (spam > UPDATE_TIME)
+            if (elapsed > UPDATE_TIME)
                 Update();
             else
             {
                 _isDirty = true;
-                _poolTimer.IsEnabled = true;
+                _pollTimer.IsEnabled = true;
             }
         }
 
@@ -160,7 +160,7 @@ namespace WebAppTester.UI
                 _isActive = value;
                 // Deactivating also stops the timer, so pending dirty changes stay unsent until
                 // reactivated.
-                _poolTimer.IsEnabled = value;
+                _pollTimer.IsEnabled = value;
             }
         }
     }
