@@ -239,12 +239,12 @@ namespace WebAppTester.UI
             return FindItem(a => a.Value == value, deep);
         }
 
-        public ItemView FindParentByValue<Type>()
+        public ItemView FindParentByValue<TValue>()
         {
             if (Parent is ItemView item)
             {
-                if (item.Value is Type) return item;
-                return item.FindParentByValue<Type>();
+                if (item.Value is TValue) return item;
+                return item.FindParentByValue<TValue>();
             }
             return null;
         }
